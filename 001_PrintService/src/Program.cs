@@ -11,6 +11,103 @@ using Microsoft.Win32;
 
 namespace PrintService
 {
+    static class Program
+    {
+        private static System.Threading.Mutex? _mutex;
+
+        [STAThread]
+        static void Main()
+        {
+            bool createdNew;
+            // Holding this named mutex for the process lifetime keeps a second copy from starting. The
+            // "Global\" prefix applies it across all sessions on the machine.
+            _mutex = new System.Threading.Mutex(true, @"Global\OBSAREN_PrintService_SingleInstance", out createdNew);
+            if (!createdNew)
+            {
+                // A second instance exits silently.
+                return;
+            }
+            ApplicationConfiguration.Initialize();
+            Application.Run(new TrayAppContext());
+            try
+            {
+                _mutex.ReleaseMutex();
+                _mutex.Dispose();
+            }
+            catch { }
+        }
+    }
+
+    /// <summary>
+    /// What the .NET 6 Windows Forms generator emits, written out for net48.
+    /// </summary>
+    internal static class ApplicationConfiguration
+    {
+        public static void Initialize()
+        {
+            Application.EnableVisualStyles();
+            Application.SetCompatibleTextRenderingDefault(false);
+        }
+    }
+
+    /// <summary>
+    /// Registers the executable under the current user's Run key so the service starts at logon.
+    /// </summary>
+    internal static class AutoStartHelper
+    {
+        private const string RunKey = @"Software\Microsoft\Windows\CurrentVersion\Run";
+        private const string ValueName = "OBSAREN_PrintService";
+
+        public static void EnsureAutoStart()
+        {
+            try
+            {
+                string exePath = $"\"{Application.ExecutablePath}\"";
+                using (var key = Registry.CurrentUser.CreateSubKey(RunKey))
+                {
+                    // A failure here must never stop start-up, so every error is swallowed.
+                    if (!string.Equals(key.GetValue(ValueName) as string, exePath, StringComparison.OrdinalIgnoreCase))
+                        key.SetValue(ValueName, exePath);
+                }
+            }
+            catch { }
+        }
+    }
+
+    /// <summary>
+    /// Reads the connection string from dbconfig.json beside the executable; a missing, unreadable
+    /// or empty file gives an empty string.
+    /// </summary>
+    internal static class DbConfig
+    {
+        public static string ConfigPath => Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "dbconfig.json");
+
+        public static string GetConnectionString()
+        {
+            try
+            {
+                using (var doc = JsonDocument.Parse(File.ReadAllText(ConfigPath)))
+                    return doc.RootElement.GetProperty("connectionString").GetString() ?? string.Empty;
+            }
+            catch
+            {
+                return string.Empty;
+            }
+        }
+    }
+
+    /// <summary>
+    /// The kitchen ticket options stored in dbo.Printsetting row 1; the defaults match the table's.
+    /// </summary>
+    internal class PrintSettings
+    {
+        public int KitchenSortMode { get; set; } = 1;
+        public bool MergeSameKitchenItems { get; set; }
+        public bool SplitKitchenItemsByQty { get; set; }
+        public bool PrintName2 { get; set; } = true;
+        public bool PrintZeroPriceItems { get; set; } = true;
+    }
+
     internal class PrintTaskRecord
     {
         public long ID { get; set; }
@@ -144,6 +241,8 @@ namespace PrintService
 
         [JsonIgnore]
         public string CategoryHeaderText { get; set; }
+
+        public KitchenTaskItem Clone() => (KitchenTaskItem)MemberwiseClone();
     }
 
     internal class CategoryLookupInfo

@@ -33,7 +33,9 @@ internal class TrayAppContext : ApplicationContext
             new ToolStripMenuItem("打印参数设置", null, (_, __) => OpenPrintSettings()),
             new ToolStripMenuItem("重连数据库", null, (_, __) => _worker.ForceReconnect()),
             new ToolStripMenuItem("重启打印服务", null, (_, __) => _worker.Restart()),
-            new ToolStripMenuItem("重载打印模板", null, (_, __) => ReloadTemplates())
+            new ToolStripMenuItem("重载打印模板", null, (_, __) => ReloadTemplates()),
+            new ToolStripSeparator(),
+            new ToolStripMenuItem("退出", null, (_, __) => ExitApplication())
         });
         _notifyIcon = new NotifyIcon
         {

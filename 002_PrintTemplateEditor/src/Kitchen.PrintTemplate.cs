@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.ComponentModel;
 using System.IO;
 using System.Linq;
 using System.Text;
@@ -13,6 +14,7 @@ namespace PrintTemplateEditor
     internal sealed class KitchenPrintTemplate
     {
         public int Width { get; set; } = 80;
+        [Browsable(false)]
         public List<PrintTemplateElement> General { get; set; } = new List<PrintTemplateElement>();
 
         public static KitchenPrintTemplate LoadFromFile(string file)
@@ -108,6 +110,7 @@ namespace PrintTemplateEditor
     {
         public bool Visible { get; set; } = true;
         public string Value { get; set; }
+        [Browsable(false)]
         public List<PrintTemplateElement> Children { get; set; } = new List<PrintTemplateElement>();
         public string Format { get; set; }
         public string Font { get; set; }
