@@ -34,11 +34,12 @@ namespace PrintTemplateEditor
             bar.Controls.Add(MakeButton("删除", (_, __) => DeleteElement()));
             bar.Controls.Add(MakeButton("保存", (_, __) => Save()));
 
-            var split = new SplitContainer { Dock = DockStyle.Fill, SplitterDistance = 300 };
+            var split = new SplitContainer { Dock = DockStyle.Fill };
             split.Panel1.Controls.Add(_tree);
             split.Panel2.Controls.Add(_grid);
             Controls.Add(split);
             Controls.Add(bar);
+            Load += (_, __) => split.SplitterDistance = 300;
 
             _tree.AfterSelect += (_, e) => _grid.SelectedObject = e.Node?.Tag;
             _grid.PropertyValueChanged += (_, __) =>
