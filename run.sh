@@ -12,8 +12,9 @@ DATA=${PRINT_DATA:-$HOME/.printservice}
 # The printer stand-in: CUPS with a cups-pdf queue for each name; every printed page lands as a
 # PDF in $HOME/PDF.
 start_printers() {
-  lpstat -r >/dev/null 2>&1 || cupsd
-  for _ in $(seq 50); do lpstat -r >/dev/null 2>&1 && break; sleep 0.2; done
+  cups_up() { lpstat -r 2>/dev/null | grep -q "scheduler is running"; }
+  cups_up || cupsd
+  for _ in $(seq 50); do cups_up && break; sleep 0.2; done
   for queue in "$@"; do
     lpstat -p "$queue" >/dev/null 2>&1 || lpadmin -p "$queue" -E -v cups-pdf:/ -P /usr/share/ppd/cups-pdf/CUPS-PDF_opt.ppd 2>/dev/null
   done
