@@ -20,6 +20,7 @@ STATEMENT_START = {"BEGIN", "SELECT", "INSERT", "UPDATE", "DELETE", "CREATE", "A
                    "SET", "PRINT", "EXEC", "EXECUTE", "WITH", "RETURN", "DECLARE", "TRUNCATE"}
 TABLE_HINTS = {"NOLOCK", "UPDLOCK", "READPAST", "ROWLOCK", "HOLDLOCK", "TABLOCK", "TABLOCKX", "XLOCK",
                "PAGLOCK", "READCOMMITTED", "READUNCOMMITTED", "SERIALIZABLE", "NOWAIT"}
+PAREN_DEPTH = {"(": 1, ")": -1}
 
 
 def tokenize(sql):
@@ -56,7 +57,7 @@ def closing(tokens, i):
     """Index of the parenthesis that closes the one at i."""
     depth = 0
     for j in range(i, len(tokens)):
-        depth += {"(": 1, ")": -1}.get(tokens[j], 0)
+        depth += PAREN_DEPTH.get(tokens[j], 0)
         if depth == 0:
             return j
     raise sqlite3.OperationalError("Incorrect syntax: missing ')'.")
@@ -65,7 +66,7 @@ def closing(tokens, i):
 def split_args(tokens):
     args, depth, cur = [], 0, []
     for t in tokens:
-        depth += {"(": 1, ")": -1}.get(t, 0)
+        depth += PAREN_DEPTH.get(t, 0)
         if t == "," and depth == 0:
             args.append(cur)
             cur = []
@@ -151,7 +152,7 @@ def cte_delete(out):
         return " ".join(out)
     depth, frm = 0, None
     for j, t in enumerate(inner):
-        depth += {"(": 1, ")": -1}.get(t, 0)
+        depth += PAREN_DEPTH.get(t, 0)
         if depth == 0 and kw(t, "FROM"):
             frm = j
             break
@@ -190,7 +191,7 @@ def parse_one(tokens, i):
     if kw(t, "IF"):
         j, depth = i + 1, 0
         while j < len(tokens) and not (depth == 0 and j > i + 1 and kw(tokens[j], *STATEMENT_START)):
-            depth += {"(": 1, ")": -1}.get(tokens[j], 0)
+            depth += PAREN_DEPTH.get(tokens[j], 0)
             j += 1
         then, k = parse_one(tokens, j)
         other = None
@@ -201,7 +202,7 @@ def parse_one(tokens, i):
     j, depth, case = i, 0, 0
     while j < len(tokens):
         t = tokens[j]
-        depth += {"(": 1, ")": -1}.get(t, 0)
+        depth += PAREN_DEPTH.get(t, 0)
         if kw(t, "CASE"):
             case += 1
         elif kw(t, "END") and case:
@@ -389,7 +390,7 @@ class Session(socketserver.BaseRequestHandler):
 
     def handle(self):
         self.conn = sqlite3.connect(self.db_path, timeout=10, isolation_level=None,
-                                    detect_types=sqlite3.PARSE_DECLTYPES, check_same_thread=False)
+                                    detect_types=sqlite3.PARSE_DECLTYPES)
         self.packet_size, self.tx = 4096, None
         try:
             while True:
