@@ -96,7 +96,7 @@ internal sealed class KitchenPrintTemplate
             return paperType == 40 ? CreateDefault40() : CreateDefault80();
         }
 
-        if (TryGet(root, "width", out var w) && w.TryGetInt32(out var width))
+        if (TryGet(root, "width", out var w) && w.ValueKind == JsonValueKind.Number && w.TryGetInt32(out var width))
             t.Width = width;
 
         if (TryGet(root, "general", out var general) && general.ValueKind == JsonValueKind.Array)

@@ -310,7 +310,8 @@ UPDATE dbo.Printsetting
         /// <summary>
         /// Runs on every call and is idempotent: creates the table, adds any missing column, seeds
         /// row ID 1, then resets out-of-range sort modes to 1. The second set of constraint names
-        /// avoids clashing with those from CREATE TABLE.
+        /// avoids clashing with those from CREATE TABLE. The seed and the reset go through EXEC so
+        /// that they compile after the columns are added.
         /// </summary>
         private static void EnsurePrintSettingTable(SqlConnection conn)
         {
@@ -347,12 +348,12 @@ IF COL_LENGTH('dbo.Printsetting', 'UpdateTime') IS NULL
 
 IF NOT EXISTS (SELECT 1 FROM dbo.Printsetting WHERE ID=1)
 BEGIN
-    INSERT INTO dbo.Printsetting (ID, KitchenSortMode, MergeSameKitchenItems, SplitKitchenItemsByQty, PrintName2, PrintZeroPriceItems)
-    VALUES (1, 1, 0, 0, 1, 1);
+    EXEC(N'INSERT INTO dbo.Printsetting (ID, KitchenSortMode, MergeSameKitchenItems, SplitKitchenItemsByQty, PrintName2, PrintZeroPriceItems)
+    VALUES (1, 1, 0, 0, 1, 1)');
 END;
 
-UPDATE dbo.Printsetting
-   SET KitchenSortMode = CASE WHEN ISNULL(KitchenSortMode,0) IN (1,2,3) THEN KitchenSortMode ELSE 1 END;";
+EXEC(N'UPDATE dbo.Printsetting
+   SET KitchenSortMode = CASE WHEN ISNULL(KitchenSortMode,0) IN (1,2,3) THEN KitchenSortMode ELSE 1 END');";
             using (var cmd = new SqlCommand(sql, conn)) cmd.ExecuteNonQuery();
         }
 
@@ -377,7 +378,8 @@ UPDATE dbo.Printsetting
 
         /// <summary>
         /// Does nothing when the table is absent. Otherwise adds missing columns, then clamps rows
-        /// so Copies is at least 1, PaperType is 40 or 80, and PrintMode is 1 or 2.
+        /// so Copies is at least 1, PaperType is 40 or 80, and PrintMode is 1 or 2; the clamp goes
+        /// through EXEC so that it compiles after the columns are added.
         /// </summary>
         private static void EnsurePrintGroupPrinterColumns(SqlConnection conn)
         {
@@ -399,10 +401,10 @@ BEGIN
         ALTER TABLE dbo.PrintGroupPrinter ADD Copies INT NOT NULL CONSTRAINT DF_PrintGroupPrinter_Copies DEFAULT(1);
     END;
 
-    UPDATE dbo.PrintGroupPrinter
+    EXEC(N'UPDATE dbo.PrintGroupPrinter
        SET Copies = CASE WHEN ISNULL(Copies,0) <= 0 THEN 1 ELSE Copies END,
            PaperType = CASE WHEN ISNULL(PaperType,0) IN (40,80) THEN PaperType ELSE 80 END,
-           PrintMode = CASE WHEN ISNULL(PrintMode,0) IN (1,2) THEN PrintMode ELSE 1 END;
+           PrintMode = CASE WHEN ISNULL(PrintMode,0) IN (1,2) THEN PrintMode ELSE 1 END');
 END";
             using (var cmd = new SqlCommand(sql, conn))
                 cmd.ExecuteNonQuery();

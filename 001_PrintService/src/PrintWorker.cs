@@ -141,11 +141,12 @@ internal class PrintWorker : IDisposable
                     {
                         State.LastError = TrimError(printEx.Message);
                         // Every task in the failed batch is put back, and the drain loop takes
-                        // them again at once without waiting.
+                        // them again after the same wait as between passes.
                         foreach (var task in batch)
                         {
                             TryRequeue(connStr, task.Data);
                         }
+                        await DelayRespectTrigger(2000, token).ConfigureAwait(false);
                         continue;
                     }
                 }
@@ -197,7 +198,9 @@ internal class PrintWorker : IDisposable
                 _triggerNow = false;
                 break;
             }
-            await Task.Delay(step, token).ConfigureAwait(false);
+            // Stop ends the wait at the next step; a cancelled Task.Delay would throw and be
+            // taken for a database failure.
+            await Task.Delay(step).ConfigureAwait(false);
             waited += step;
         }
     }

@@ -53,7 +53,7 @@ namespace PrintTemplateEditor
             if (root.ValueKind != JsonValueKind.Object) return t;
 
             // A missing or non-integer width keeps the default of 80.
-            if (TryGet(root, "width", out var w) && w.TryGetInt32(out var iw)) t.Width = iw;
+            if (TryGet(root, "width", out var w) && w.ValueKind == JsonValueKind.Number && w.TryGetInt32(out var iw)) t.Width = iw;
 
             if (TryGet(root, "general", out var g) && g.ValueKind == JsonValueKind.Array)
             {

@@ -356,16 +356,40 @@ def run_batch(conn, sql, params, done_token):
     """Runs a batch; gives its tokens and the status of the DONE that ends it."""
     out = bytearray()
     try:
-        run_nodes(conn, parse_block(tokenize(sql), 0, False)[0], params, out, done_token)
+        compile_and_run(conn, sql, params, out, done_token)
     except sqlite3.Error as e:
         return bytes(out) + error(str(e)), DONE_ERROR
     return bytes(out), 0
+
+
+def compile_and_run(conn, sql, params, out, done_token):
+    nodes = parse_block(tokenize(sql), 0, False)[0]
+    bind_columns(conn, nodes, params)
+    run_nodes(conn, nodes, params, out, done_token)
+
+
+def bind_columns(conn, nodes, params):
+    """As SQL Server compiles a whole batch before it runs it, a column that an existing table lacks
+    fails the batch; a table that does not exist yet is looked up when its statement runs."""
+    for node in nodes:
+        if node[0] != "sql":
+            bind_columns(conn, [n for n in node[1:] if isinstance(n, tuple)] if node[0] == "if" else node[1], params)
+        elif node[1] and not kw(node[1][0], "SET", "EXEC", "EXECUTE"):
+            try:
+                conn.execute("EXPLAIN " + rewrite(node[1]), params)
+            except sqlite3.OperationalError as e:
+                missing = re.match(r"no such column: (\S+)|table \S+ has no column named (\S+)", str(e))
+                if missing:
+                    raise sqlite3.OperationalError("Invalid column name '%s'." % (missing[1] or missing[2]))
 
 
 def run_nodes(conn, nodes, params, out, done_token):
     for node in nodes:
         if node[0] == "block":
             run_nodes(conn, node[1], params, out, done_token)
+        elif node[0] == "sql" and node[1][1:2] == ["("] and kw(node[1][0], "EXEC", "EXECUTE"):
+            # EXEC('...') runs its text as a batch of its own, compiled when it starts.
+            compile_and_run(conn, unquote(node[1][2]), {}, out, done_token)
         elif node[0] == "if":
             test = conn.execute("SELECT CASE WHEN %s THEN 1 ELSE 0 END" % rewrite(node[1]), params)
             branch = node[2] if test.fetchone()[0] else node[3]

@@ -48,5 +48,12 @@ public class EditorTests
         Assert.Equal(saved.General.Select(e => (e.Value, e.Format, e.Visible)), service.General.Select(e => (e.Value, e.Format, e.Visible)));
         Assert.Equal(items.Children.Select(e => e.Format), service.General[6].Children.Select(e => e.Format));
         File.Delete(path);
+
+        // A width that is not a number keeps the default of 80.
+        string file = Path.GetTempFileName();
+        File.WriteAllText(file, "{ \"width\": null, \"general\": [ { \"value\": \"desk_name\" } ] }");
+        var nullWidth = KitchenPrintTemplate.LoadFromFile(file);
+        File.Delete(file);
+        Assert.Equal((80, "desk_name"), (nullWidth.Width, nullWidth.General.Single().Value));
     }
 }

@@ -131,6 +131,10 @@ public class ProcessorTests
             + "{ \"arrayname\": \"items\", \"value\": [ { \"value\": \"qty\", \"format\": \"%g x \" }, { \"value\": \"product_name\", \"size\": 14, \"format\": \"%s\\n\" },"
             + "{ \"value\": \"remark\", \"format\": \"* %s\\n\" } ] } ] }");
         var template = KitchenPrintTemplate.LoadFromFile(file, 40);
+        // A width that is not a number keeps the paper width and the file's own elements.
+        File.WriteAllText(file, "{ \"width\": \"wide\", \"general\": [ { \"format\": \"==\\n\" } ] }");
+        var quoted = KitchenPrintTemplate.LoadFromFile(file, 40);
+        Assert.Equal((40, "==\n"), (quoted.Width, quoted.General.Single().Format));
         File.Delete(file);
         var task = Task("{\"qty\":0.5,\"productName\":\"Gazpacho andaluz con picatostes\"}", ",\"orderTime\":\"ayer\",\"holdId\":77");
         var ticket = PrintTaskProcessor.BuildTickets(PrintTaskProcessor.BuildRows(Nowhere, task, new PrintSettings()), 1).Single();

@@ -28,6 +28,15 @@ public class RepositoryTests : IDisposable
     }
 
     [Fact]
+    public void AnOlderSettingsTableGetsTheNewerColumns()
+    {
+        _db.Sqlite("CREATE TABLE Printsetting (ID INT NOT NULL PRIMARY KEY, KitchenSortMode INT NOT NULL DEFAULT 1, MergeSameKitchenItems BIT NOT NULL DEFAULT 0,"
+            + " SplitKitchenItemsByQty BIT NOT NULL DEFAULT 0, CreateTime DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP, UpdateTime DATETIME NULL); INSERT INTO Printsetting (ID, KitchenSortMode) VALUES (1, 7);");
+        var settings = PrintTaskRepository.GetPrintSettings(_db.ConnStr);
+        Assert.Equal((1, true, true), (settings.KitchenSortMode, settings.PrintName2, settings.PrintZeroPriceItems));
+    }
+
+    [Fact]
     public void QueueGivesOldestFirstAndRequeuesAtTheBack()
     {
         Assert.Null(PrintTaskRepository.TakeNextTask(_db.ConnStr));

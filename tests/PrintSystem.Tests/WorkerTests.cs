@@ -87,6 +87,9 @@ public class WorkerTests
             WaitFor(() => worker.State.LastError != string.Empty);
             Assert.True(worker.State.DbConnected);
             Assert.Contains("NoSuchPrinter", worker.State.LastError);
+            // The failed batch waits for the next pass instead of being taken again at once.
+            Thread.Sleep(1000);
+            Assert.Equal("2", db.Sqlite("SELECT ID FROM Printtask;"));
         }
         Assert.Contains("Paella", db.Sqlite("SELECT Data FROM Printtask;"));
     }
