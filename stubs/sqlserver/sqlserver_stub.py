@@ -372,8 +372,10 @@ def bind_columns(conn, nodes, params):
     """As SQL Server compiles a whole batch before it runs it, a column that an existing table lacks
     fails the batch; a table that does not exist yet is looked up when its statement runs."""
     for node in nodes:
-        if node[0] != "sql":
-            bind_columns(conn, [n for n in node[1:] if isinstance(n, tuple)] if node[0] == "if" else node[1], params)
+        if node[0] == "block":
+            bind_columns(conn, node[1], params)
+        elif node[0] == "if":
+            bind_columns(conn, [n for n in node[2:] if n], params)
         elif node[1] and not kw(node[1][0], "SET", "EXEC", "EXECUTE"):
             try:
                 conn.execute("EXPLAIN " + rewrite(node[1]), params)
