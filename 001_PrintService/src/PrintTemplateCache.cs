@@ -124,47 +124,11 @@ namespace PrintService
             string p40 = GetTemplatePath(40);
             if (!File.Exists(p80))
             {
-                File.WriteAllText(p80, @"{
-  ""width"": 80,
-  ""general"": [
-    { ""value"": ""group_name"", ""align"": 1, ""style"": 1, ""size"": 18, ""font"": ""Bahnschrift Condensed"", ""format"": ""%s\n"" },
-    { ""value"": ""desk_name"", ""style"": 1, ""size"": 18, ""font"": ""Bahnschrift Condensed"", ""format"": ""Mesa: %s    "" },
-    { ""value"": ""zona_name"", ""style"": 1, ""size"": 18, ""font"": ""Bahnschrift Condensed"", ""format"": ""Zona: %s\n"" },
-    { ""value"": ""user_name"", ""size"": 14, ""font"": ""Bahnschrift Condensed"", ""format"": ""Usuario: %s    "" },
-    { ""value"": ""order_time_short"", ""size"": 14, ""font"": ""Bahnschrift Condensed"", ""format"": ""%s\n"" },
-    { ""format"": ""----------------------------------------\n"" },
-    { ""arrayname"": ""items"", ""value"": [
-        { ""value"": ""qty"", ""style"": 1, ""size"": 22, ""font"": ""Bahnschrift Condensed"", ""format"": ""%g × "" },
-        { ""value"": ""user_code"", ""style"": 1, ""size"": 22, ""font"": ""Bahnschrift Condensed"", ""format"": ""%s "" },
-        { ""value"": ""product_name"", ""style"": 1, ""size"": 22, ""font"": ""Bahnschrift Condensed"", ""format"": ""%s\n"" },
-        { ""value"": ""product_name2"", ""style"": 1, ""size"": 20, ""font"": ""Bahnschrift Condensed"", ""left"": 2, ""format"": ""%s\n"" },
-        { ""value"": ""remark"", ""style"": 1, ""size"": 18, ""font"": ""Bahnschrift Condensed"", ""left"": 2, ""format"": ""* %s\n"" },
-        { ""format"": ""----------------------------------------\n"" }
-      ]
-    }
-  ]
-}", Encoding.UTF8);
+                File.WriteAllText(p80, KitchenPrintTemplate.Default80Json, Encoding.UTF8);
             }
             if (!File.Exists(p40))
             {
-                File.WriteAllText(p40, @"{
-  ""width"": 40,
-  ""general"": [
-    { ""value"": ""group_name"", ""style"": 1, ""size"": 12, ""font"": ""Bahnschrift Condensed"", ""format"": ""%s "" },
-    { ""value"": ""idx"", ""left"": 18, ""size"": 10, ""format"": ""[%d"" },
-    { ""value"": ""item_total"", ""left"": 23, ""size"": 10, ""format"": ""/%d]\n"" },
-    { ""value"": ""desk_name"", ""style"": 1, ""size"": 12, ""font"": ""Bahnschrift Condensed"", ""format"": ""Mesa:%s  "" },
-    { ""value"": ""order_time_short"", ""size"": 10, ""format"": ""%s\n"" },
-    { ""arrayname"": ""items"", ""value"": [
-        { ""value"": ""qty"", ""style"": 1, ""size"": 13, ""font"": ""Bahnschrift Condensed"", ""format"": ""%g× "" },
-        { ""value"": ""user_code"", ""style"": 1, ""size"": 13, ""font"": ""Bahnschrift Condensed"", ""format"": ""%s "" },
-        { ""value"": ""product_name"", ""style"": 1, ""size"": 13, ""font"": ""Bahnschrift Condensed"", ""format"": ""%s\n"" },
-        { ""value"": ""product_name2"", ""style"": 1, ""size"": 12, ""font"": ""Bahnschrift Condensed"", ""format"": ""%s\n"" },
-        { ""value"": ""remark"", ""style"": 1, ""size"": 11, ""font"": ""Bahnschrift Condensed"", ""format"": ""*%s\n"" }
-      ]
-    }
-  ]
-}", Encoding.UTF8);
+                File.WriteAllText(p40, KitchenPrintTemplate.Default40Json, Encoding.UTF8);
             }
         }
     }
