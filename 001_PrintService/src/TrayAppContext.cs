@@ -82,8 +82,7 @@ internal class TrayAppContext : ApplicationContext
     {
         try
         {
-            var s = _worker.State;
-            _notifyIcon.Text = BuildNotifyIconText(s);
+            _notifyIcon.Text = BuildNotifyIconText(_worker.State);
         }
         catch
         {
@@ -145,8 +144,8 @@ internal class TrayAppContext : ApplicationContext
                 throw new Exception("dbconfig 无效");
             }
 
-            var params0 = PrintTaskRepository.GetPrintSettings(connStr);
-            using var form = new PrintSettingsForm(params0);
+            var settings = PrintTaskRepository.GetPrintSettings(connStr);
+            using var form = new PrintSettingsForm(settings);
             // Settings are saved only on OK. TriggerNow then starts the next loop pass within
             // about 200 ms.
             if (form.ShowDialog() == DialogResult.OK)
