@@ -76,7 +76,7 @@ internal sealed class KitchenPrintTemplate
         var bytes = new byte[4];
         using (var fs = File.OpenRead(file))
         {
-            _ = fs.Read(bytes, 0, Math.Min(4, bytes.Length));
+            _ = fs.Read(bytes, 0, bytes.Length);
         }
 
         if (bytes[0] == 0xff && bytes[1] == 0xfe) return System.Text.Encoding.Unicode;

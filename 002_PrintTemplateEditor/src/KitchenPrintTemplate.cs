@@ -35,7 +35,7 @@ namespace PrintTemplateEditor
             {
                 // A file shorter than the read leaves the rest of the buffer zero, which matches
                 // no BOM and falls back to UTF-8.
-                fs.Read(bytes, 0, Math.Min(4, bytes.Length));
+                fs.Read(bytes, 0, bytes.Length);
             }
             if (bytes[0] == 0xFF && bytes[1] == 0xFE) return Encoding.Unicode;       // UTF-16 LE
             if (bytes[0] == 0xFE && bytes[1] == 0xFF) return Encoding.BigEndianUnicode;
@@ -141,7 +141,7 @@ namespace PrintTemplateEditor
                     return Value;
                 if (!string.IsNullOrWhiteSpace(Format))
                     return Format.Replace("\n", "↵");
-                return $"文本元素";
+                return "文本元素";
             }
         }
 
